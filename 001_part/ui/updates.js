@@ -1,0 +1,1 @@
+/* Stand-in: updates.js belongs to the web front end, which this repository does not hold. */
