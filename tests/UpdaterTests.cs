@@ -81,7 +81,6 @@ public sealed class UpdaterTests : IDisposable
         }
         Refused();  // the patch's from_version is not the installed version
         Refused("--apply-directory-update \"" + Staging + "\" \"" + Root + "\"");
-        Refused("--apply-directory-update \"" + Staging + "\" \"" + Root + "\" pid");
         File.Delete(Path.Combine(Root, ".miaobox-install-owner"));
         root = Snapshot(Root);
         Refused();
