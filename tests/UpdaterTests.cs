@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -51,7 +52,7 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void FailedSelfTestRollsBackBothKindsOfUpdate()
+    public void FailedUpdatesRollBackWithNothingLost()
     {
         var before = Snapshot(Root);
         // A runtime that can't start fails the full update's self-test.
@@ -63,6 +64,21 @@ public sealed class UpdaterTests : IDisposable
         StagePatch("1.0.0", "喵Box.exe", ("ui/app.js", "new app"));
         Assert.Equal(1, Apply());
         Assert.Contains("\"ok\": false", Read("Cache/updates/post-update-self-test.json"));
+        File.Delete(Path.Combine(Root, "Cache", "updates", "post-update-self-test.json"));
+        Assert.Equal(before, Snapshot(Root));
+        Directory.Delete(Staging, true);
+        // A folder at a listed path stops the patch's backup after ui/app.js was moved.
+        Directory.CreateDirectory(Path.Combine(Root, "app", "data"));
+        StagePatch("1.0.0", "", ("ui/app.js", "new app"), ("app/data", "file"));
+        Assert.Equal(1, Apply());
+        Assert.Equal(before, Snapshot(Root));
+        Directory.Delete(Staging, true);
+        // A self-test still running after 90 s is stopped; this one writes its PID and sleeps.
+        Stage(("喵Box.exe", "new launcher"), ("app/喵Box运行程序.exe", "#!/bin/sh\necho $$ > \"$2\"\nexec sleep 300\n"));
+        Processes.Run("chmod", "+x \"" + Path.Combine(Staging, "app", "喵Box运行程序.exe") + "\"");
+        Assert.Equal(1, Apply());
+        var pid = int.Parse(Read("Cache/updates/post-update-self-test.json").Trim());
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         File.Delete(Path.Combine(Root, "Cache", "updates", "post-update-self-test.json"));
         Assert.Equal(before, Snapshot(Root));
     }

@@ -54,10 +54,13 @@ internal static class Program {
         Directory.CreateDirectory(backup);
         // Set only after the self-test passes. Any exception before that, including a failed
         // self-test, runs the rollback in the finally block and then propagates to Main.
-        bool installed = false;
+        // backedUp is set once every affected item is in the backup; until then the install
+        // still holds originals at the listed paths, so the rollback only moves items back.
+        bool installed = false, backedUp = false;
         try {
             if (patch) BackupAffectedFiles(installRoot, backup, entries, deletions);
             else MoveCurrentToBackup(installRoot, backup, entries);
+            backedUp = true;
             InstallStagedFiles(staging, installRoot, entries);
             RunSelfTest(installRoot);
             installed = true;
@@ -66,10 +69,10 @@ internal static class Program {
                 if (patch) {
                     // New files are removed first so the backed-up originals can be moved back
                     // onto free paths.
-                    RemoveInstalledPatchFiles(installRoot, entries);
+                    if (backedUp) RemoveInstalledPatchFiles(installRoot, entries);
                     RestoreBackupFiles(backup, installRoot);
                 } else {
-                    RemoveInstalledFiles(installRoot, entries);
+                    if (backedUp) RemoveInstalledFiles(installRoot, entries);
                     RestoreBackup(backup, installRoot);
                 }
             }
@@ -296,6 +299,8 @@ internal static class Program {
     private static void RunSelfTest(string root) {
         string output = Path.Combine(root, "Cache", "updates", "post-update-self-test.json");
         Directory.CreateDirectory(Path.GetDirectoryName(output));
+        // A result left by an earlier update is removed, so only this run's result counts.
+        File.Delete(output);
         var psi = new ProcessStartInfo();
         psi.FileName = Path.Combine(root, "app", "喵Box运行程序.exe");
         // Falls back to the outer launcher when the patch left no app runtime.
@@ -305,9 +310,13 @@ internal static class Program {
         psi.WorkingDirectory = root;
         psi.UseShellExecute = false;
         var process = Process.Start(psi);
+        bool exited = process != null && process.WaitForExit(90000);
+        // A self-test still running after 90 s is killed, so that it releases its files before
+        // the rollback.
+        if (process != null && !exited) { try { process.Kill(); process.WaitForExit(); } catch {} }
         // Any of these counts as failure: no process, no exit within 90 s, a non-zero exit code or
         // a missing result file.
-        if (process == null || !process.WaitForExit(90000) || process.ExitCode != 0 || !File.Exists(output)) throw new InvalidOperationException("新版本自检失败。");
+        if (!exited || process.ExitCode != 0 || !File.Exists(output)) throw new InvalidOperationException("新版本自检失败。");
         string text = File.ReadAllText(output, Encoding.UTF8);
         // A plain text search: the result must contain exactly "ok": true with one space.
         if (text.IndexOf("\"ok\": true", StringComparison.OrdinalIgnoreCase) < 0) throw new InvalidOperationException("新版本自检未通过。");
