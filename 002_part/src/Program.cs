@@ -35,8 +35,7 @@ internal static class Program {
         // The root must exist, must not be a drive root or a link, and must hold the owner marker
         // before anything is moved.
         ValidateInstallRoot(installRoot);
-        var patchPath = Path.Combine(staging, PatchMarkerName);
-        bool patch = File.Exists(patchPath);
+        bool patch = File.Exists(Path.Combine(staging, PatchMarkerName));
         var entries = LoadAndValidateStaging(staging);
         // Deletions apply only to patch packages; a full update replaces whole top-level items
         // instead.
@@ -226,8 +225,7 @@ internal static class Program {
     private static void MoveCurrentToBackup(string root, string backup, List<Entry> entries) {
         // A full update moves whole top-level items, for example the entire "app" folder, so stale
         // files inside it do not survive.
-        var tops = TopLevel(entries);
-        foreach (var top in tops) {
+        foreach (var top in TopLevel(entries)) {
             string source = Path.Combine(root, top), target = Path.Combine(backup, top);
             if (Directory.Exists(source)) Directory.Move(source, target);
             else if (File.Exists(source)) File.Move(source, target);
